@@ -96,7 +96,7 @@ internal static class PublicInstaller
         string destination = Path.GetFullPath(input);
         // For "C:\", withoutSlash is "C:" and the root is "C:", so the equality test below refuses
         // the drive root.
-        string withoutSlash = destination.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), root = Path.GetPathRoot(withoutSlash).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        string withoutSlash = destination.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), root = Path.GetPathRoot(destination).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         // UNC paths, which start with two backslashes, are refused so that only local disks are
         // used.
         if (withoutSlash.Length == 0 || String.Equals(withoutSlash, root, StringComparison.OrdinalIgnoreCase) || withoutSlash.StartsWith("\\\\", StringComparison.Ordinal)) throw new InvalidOperationException("Choisis un dossier dédié sur un disque local, pas la racine d’un disque.");
