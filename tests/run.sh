@@ -46,13 +46,13 @@ check "a written file that does not match the manifest stops the install" $bad
 
 # The dialogs: OK with no folder picked, OK on the confirmation box, then the error box; exit 2.
 display=90; while [ -e /tmp/.X$display-lock ]; do display=$((display + 1)); done
-Xvfb :$display -screen 0 1024x768x24 -nolisten tcp >/dev/null 2>&1 & xvfb=$!
+Xvfb :$display -screen 0 1024x768x24 -nolisten tcp >/dev/null 2>&1 & xvfb=$!; export DISPLAY=:$display
 for _ in $(seq 40); do [ -S /tmp/.X11-unix/X$display ] && break; sleep 0.25; done
 product=$(sed -n 's/.*const string Product = "\(.*\)";.*/\1/p' src/PublicInstaller.cs)
 # Each box is a new window: the one pressed last is skipped while it closes.
-press() { for _ in $(seq 60); do w=$(DISPLAY=:$display xdotool search --name "^$1\$" 2>/dev/null | grep -vx "${last:-}" | head -1); [ -n "$w" ] && { last=$w; sleep 0.5; DISPLAY=:$display xdotool key --window "$w" Return 2>/dev/null; return 0; }; sleep 0.5; done; return 1; }
+press() { for _ in $(seq 60); do w=$(xdotool search --name "^$1\$" 2>/dev/null | grep -vx "${last:-}" | head -1); [ -n "$w" ] && { last=$w; sleep 0.5; xdotool key --window "$w" Return 2>/dev/null; return 0; }; sleep 0.5; done; return 1; }
 mkdir "$work/cwd"
-(cd "$work/cwd" && DISPLAY=:$display HOME="$work/cwd" timeout 90 mono "$exe" >"$work/out" 2>"$work/err") & app=$!
+(cd "$work/cwd" && HOME="$work/cwd" timeout 90 mono "$exe" >"$work/out" 2>"$work/err") & app=$!
 bad=0; press "Browse For Folder" && press "$product" && press "$product" || bad=1
 wait $app; rc=$?; [ $bad = 0 ] && [ $rc = 2 ] && [ -z "$(ls "$work/cwd")" ] || bad=1
 check "dialogs: no folder picked ends on the error box with exit 2" $bad
