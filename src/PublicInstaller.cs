@@ -130,7 +130,7 @@ internal static class PublicInstaller
         // The whole archive is hashed first, and the stream is then reopened, because hashing
         // consumes the first stream.
         using (Stream archiveHashStream = Resource("payload.zip")) { if (!String.Equals(Hash(archiveHashStream), expectedArchiveHash, StringComparison.Ordinal)) throw new InvalidDataException("L’archive du lanceur est endommagée."); }
-        using (Stream input2 = Resource("payload.zip")) using (ZipArchive archive = new ZipArchive(input2, ZipArchiveMode.Read, false))
+        using (Stream archiveStream = Resource("payload.zip")) using (ZipArchive archive = new ZipArchive(archiveStream, ZipArchiveMode.Read, false))
         {
             // The archive must hold every manifest file plus exactly one extra entry; only the
             // name package-manifest.json is accepted as that extra entry in the loop below.
@@ -169,8 +169,8 @@ internal static class PublicInstaller
                 using (Stream archived = entry.Open()) using (FileStream saved = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None)) archived.CopyTo(saved);
                 // The hash is taken from the file written to disk, so it also catches anything
                 // that changed the file after extraction.
-                string rawHash = entry.FullName == "package-manifest.json" ? HashBytes(manifestBytes) : expected[entry.FullName].sha256;
-                using (FileStream saved = new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read)) if (Hash(saved) != rawHash) throw new InvalidDataException("Vérification du fichier échouée : " + entry.FullName);
+                string expectedHash = entry.FullName == "package-manifest.json" ? HashBytes(manifestBytes) : expected[entry.FullName].sha256;
+                using (FileStream saved = new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read)) if (Hash(saved) != expectedHash) throw new InvalidDataException("Vérification du fichier échouée : " + entry.FullName);
             }
             return archive.Entries.Count;
         }
