@@ -140,8 +140,8 @@ internal static class PublicInstaller
             {
                 // Bits 12 to 15 of the high word hold the Unix file type: 0 means none was
                 // recorded and 32768 a regular file, so symlinks and other special entries are
-                // refused. Bit 0x400 is the Windows reparse-point attribute.
-                string name = ValidPath(entry.FullName); int unix = (int)(((uint)entry.ExternalAttributes) >> 16) & 61440; if ((unix != 0 && unix != 32768) || ((entry.ExternalAttributes & 0x400) != 0) || !seen.Add(name)) throw new InvalidDataException("Lien, dossier spécial ou doublon refusé dans l’archive.");
+                // refused, and so are Windows reparse points.
+                string name = ValidPath(entry.FullName); int unix = (entry.ExternalAttributes >> 16) & 61440; if ((unix != 0 && unix != 32768) || ((entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) != 0) || !seen.Add(name)) throw new InvalidDataException("Lien, dossier spécial ou doublon refusé dans l’archive.");
                 // The sum uses the declared uncompressed sizes, so the 1 GiB cap is enforced
                 // before anything is written; checked makes overflow throw instead of wrapping.
                 total = checked(total + entry.Length); if (total > MaximumExpandedBytes) throw new InvalidDataException("Archive trop volumineuse.");
