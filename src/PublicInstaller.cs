@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -103,16 +105,15 @@ internal static class PublicInstaller
         NoReparseAncestors(withoutSlash);
         if (File.Exists(withoutSlash)) throw new IOException("Un fichier existe déjà à cette destination.");
         // An existing folder is accepted only if it is empty, so nothing can be replaced.
-        if (Directory.Exists(withoutSlash) && System.Linq.Enumerable.Any(Directory.EnumerateFileSystemEntries(withoutSlash))) throw new IOException("Le dossier contient déjà des fichiers. Choisis un dossier nouveau ou complètement vide.");
+        if (Directory.Exists(withoutSlash) && Directory.EnumerateFileSystemEntries(withoutSlash).Any()) throw new IOException("Le dossier contient déjà des fichiers. Choisis un dossier nouveau ou complètement vide.");
         return withoutSlash;
     }
     private static int Extract(string input)
     {
         string output = EmptyDestination(input);
         byte[] manifestBytes = ResourceBytes("payload-manifest.json");
-        JavaScriptSerializer serializer = new JavaScriptSerializer();
         // A leading byte-order mark is stripped, since JavaScriptSerializer does not accept it.
-        PackageManifest manifest = serializer.Deserialize<PackageManifest>(System.Text.Encoding.UTF8.GetString(manifestBytes).TrimStart('\uFEFF'));
+        PackageManifest manifest = new JavaScriptSerializer().Deserialize<PackageManifest>(Encoding.UTF8.GetString(manifestBytes).TrimStart('\uFEFF'));
         // The manifest's identity fields are fixed values, and its file count must equal the
         // allow-list size.
         if (manifest == null || manifest.version != "1.7.16" || manifest.applicationId != "org.duckdns.pritanix.public.air" || manifest.executable != "Blablaland-N500-Public.exe" || manifest.files == null || manifest.files.Length != AllowedFiles.Count) throw new InvalidDataException("Le manifeste du lanceur public est invalide.");
@@ -126,7 +127,7 @@ internal static class PublicInstaller
             // exactly once.
             ValidPath(file.path); if (!AllowedFiles.Contains(file.path) || file.bytes < 0 || file.bytes > MaximumExpandedBytes || !Regex.IsMatch(file.sha256 ?? "", "^[a-f0-9]{64}$") || expected.ContainsKey(file.path)) throw new InvalidDataException("Entrée de manifeste refusée."); expected.Add(file.path, file);
         }
-        string expectedArchiveHash = System.Text.Encoding.ASCII.GetString(ResourceBytes("payload.sha256")).Trim();
+        string expectedArchiveHash = Encoding.ASCII.GetString(ResourceBytes("payload.sha256")).Trim();
         // The whole archive is hashed first, and the stream is then reopened, because hashing
         // consumes the first stream.
         using (Stream archiveHashStream = Resource("payload.zip")) { if (!String.Equals(Hash(archiveHashStream), expectedArchiveHash, StringComparison.Ordinal)) throw new InvalidDataException("L’archive du lanceur est endommagée."); }
